@@ -6,17 +6,10 @@ using Xunit;
 // AsmTool on the model files in data/asm, through the Inventor stand-in.
 public class AsmToolTests
 {
-    readonly string dir = Run.TempDir();
+    readonly string dir = Run.Model("asm", "tank.iam");
     string output;
 
-    public AsmToolTests()
-    {
-        foreach (string f in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../data/asm"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-        Environment.CurrentDirectory = dir;   // instruction files name their parts relative to it
-        Directory.CreateDirectory(Path.Combine(dir, "session"));
-        File.WriteAllText(Path.Combine(dir, "session", "documents.txt"), "../tank.iam\n");
-        Environment.SetEnvironmentVariable("INVENTOR_SESSION", Path.Combine(dir, "session"));
-    }
+    public AsmToolTests() { Environment.CurrentDirectory = dir; }   // instruction files name their parts relative to it
 
     int Asm(params string[] args) { return Run.Main("AsmTool", "AsmTool", out output, args); }
     string P(string file) { return Path.Combine(dir, file); }

@@ -19,6 +19,17 @@ static class Run
         finally { Console.SetOut(o); Console.SetError(e); output = w.ToString(); }
     }
 
+    // a copy of data/<name> in a new folder, and a running session with <open> open in it
+    public static string Model(string name, string open)
+    {
+        string d = TempDir();
+        foreach (string f in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../data", name))) File.Copy(f, Path.Combine(d, Path.GetFileName(f)));
+        Directory.CreateDirectory(Path.Combine(d, "session"));
+        File.WriteAllText(Path.Combine(d, "session", "documents.txt"), "../" + open + "\n");
+        Environment.SetEnvironmentVariable("INVENTOR_SESSION", Path.Combine(d, "session"));
+        return d;
+    }
+
     public static string TempDir()
     {
         string d = Path.Combine(Path.GetTempPath(), "swt-" + Guid.NewGuid().ToString("N").Substring(0, 8));

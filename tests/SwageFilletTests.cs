@@ -6,16 +6,8 @@ using Xunit;
 // SwageFillet on the dish part in data/swage, through the Inventor stand-in.
 public class SwageFilletTests
 {
-    readonly string dir = Run.TempDir();
+    readonly string dir = Run.Model("swage", "dish.ipt");
     string output;
-
-    public SwageFilletTests()
-    {
-        foreach (string f in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../data/swage"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-        Directory.CreateDirectory(Path.Combine(dir, "session"));
-        File.WriteAllText(Path.Combine(dir, "session", "documents.txt"), "../dish.ipt\n");
-        Environment.SetEnvironmentVariable("INVENTOR_SESSION", Path.Combine(dir, "session"));
-    }
 
     int Swage(params string[] args) { return Run.Main("SwageFillet", "Program", out output, args); }
     string Part { get { return File.ReadAllText(Path.Combine(dir, "dish.ipt")); } }

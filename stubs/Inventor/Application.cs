@@ -2,7 +2,6 @@
 // documents and the running session. No solver, no geometry kernel: see the README.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
@@ -38,9 +37,8 @@ namespace Inventor
             Document d = List.FirstOrDefault(x => string.Equals(x.FullFileName, path, StringComparison.OrdinalIgnoreCase));
             if (d != null) return d;
             XElement x0 = null;
-            if (App.unsaved != null && App.unsaved.TryGetValue(path, out x0)) { }
-            else if (System.IO.File.Exists(path)) x0 = XElement.Load(path);
-            else throw new COMException("file not found: " + path, unchecked((int)0x80004005));
+            if (App.unsaved == null || !App.unsaved.TryGetValue(path, out x0))
+                x0 = System.IO.File.Exists(path) ? XElement.Load(path) : throw new COMException("file not found: " + path, unchecked((int)0x80004005));
             d = x0.Name == "assembly" ? (Document)new AssemblyDocument() : new PartDocument();
             d.App = App; d.FullFileName = path;
             List.Add(d);

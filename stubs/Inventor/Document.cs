@@ -11,11 +11,10 @@ namespace Inventor
 {
     public class Asset
     {
-        internal Document Doc;
         public string DisplayName { get; internal set; }
         public Asset CopyTo(Document target, object replaceExisting = null)
         {
-            var a = new Asset { Doc = target, DisplayName = DisplayName };
+            var a = new Asset { DisplayName = DisplayName };
             target.Assets.List.Add(a); target.Changed();
             return a;
         }
@@ -61,7 +60,7 @@ namespace Inventor
         public Asset ActiveAppearance { get; private set; }
         internal override void Load(XElement x)
         {
-            ActiveAppearance = new Asset { Doc = this, DisplayName = (string)x.Attribute("appearance") ?? "Default" };
+            ActiveAppearance = new Asset { DisplayName = (string)x.Attribute("appearance") ?? "Default" };
             Assets.List.Add(ActiveAppearance);
             ComponentDefinition = new PartComponentDefinition(this, x);
         }
@@ -73,7 +72,7 @@ namespace Inventor
         public AssemblyComponentDefinition ComponentDefinition { get; private set; }
         internal override void Load(XElement x)
         {
-            foreach (XElement a in x.Elements("asset")) Assets.List.Add(new Asset { Doc = this, DisplayName = (string)a.Attribute("name") });
+            foreach (XElement a in x.Elements("asset")) Assets.List.Add(new Asset { DisplayName = (string)a.Attribute("name") });
             ComponentDefinition = new AssemblyComponentDefinition(this, x);
         }
         internal override XElement ToXml() => ComponentDefinition.ToXml(new XElement("assembly", Assets.Select(a => new XElement("asset", new XAttribute("name", a.DisplayName)))));
@@ -111,7 +110,6 @@ namespace Inventor
             }
             foreach (XElement e in x.Elements("point")) WorkPoints.Add(new WorkPoint { Name = Xml.S(e, "name"), Visible = Xml.Visible(e), Point = Xml.P(e, "at") });
             foreach (XElement e in x.Elements("sketch")) Sketches.List.Add(PlanarSketch.Load(this, e));
-            foreach (var f in WorkAxes.List.Concat<WorkFeature>(WorkPlanes.List).Concat(WorkPoints.List)) f.Doc = Doc;
         }
 
         internal XElement SaveWork(XElement x)

@@ -55,7 +55,7 @@ namespace Inventor
     }
     public class Line { public Point RootPoint; public UnitVector Direction; }
     public class Plane { public Point RootPoint; public UnitVector Normal; }
-    public class Cylinder { public Point BasePoint; public UnitVector AxisVector; public double Radius; }
+    public class Cylinder { public Point BasePoint; public double Radius; }
     public class Sphere { public Point CenterPoint; public double Radius; }
 
     public class TransientGeometry

@@ -32,7 +32,6 @@ namespace Inventor
     public class WorkPlane : WorkFeature
     {
         internal Point Root; internal UnitVector Normal, XDir;
-        public Plane Plane => new Plane { RootPoint = Root, Normal = Normal };
         internal override WorkFeature Moved(Point t) => new WorkPlane { Name = Name, Root = Root.Plus(t), Normal = Normal, XDir = XDir };
         internal static UnitVector AnyPerpendicular(Point n)
         {
@@ -77,7 +76,7 @@ namespace Inventor
         public SketchPoint StartSketchPoint { get; internal set; }
         public SketchPoint EndSketchPoint { get; internal set; }
         public bool Reference { get; internal set; }
-        public bool Construction { get; set; }
+        public bool Construction { get; internal set; }
     }
     public class SketchLines : Items<SketchLine>
     {
@@ -113,7 +112,7 @@ namespace Inventor
         string name; bool visible = true;
         public string Name { get => name; set { name = value; Doc.Changed(); } }
         public bool Visible { get => visible; set { visible = value; Doc.Changed(); } }
-        public bool Editing { get; private set; }
+        internal bool Editing;
         public SketchLines SketchLines { get; }
         public Profiles Profiles { get; }
         public GeometricConstraints GeometricConstraints { get; } = new GeometricConstraints();
@@ -179,7 +178,7 @@ namespace Inventor
                 switch (SurfaceType)
                 {
                     case SurfaceTypeEnum.kPlaneSurface: return new Plane { RootPoint = Xml.P(X, "root"), Normal = Xml.P(X, "normal").Unit() };
-                    case SurfaceTypeEnum.kCylinderSurface: return new Cylinder { BasePoint = Xml.P(X, "base"), AxisVector = Xml.P(X, "axis").Unit(), Radius = Xml.D(X, "radius") };
+                    case SurfaceTypeEnum.kCylinderSurface: return new Cylinder { BasePoint = Xml.P(X, "base"), Radius = Xml.D(X, "radius") };
                     case SurfaceTypeEnum.kSphereSurface: return new Sphere { CenterPoint = Xml.P(X, "center"), Radius = Xml.D(X, "radius") };
                     default: return null;
                 }
