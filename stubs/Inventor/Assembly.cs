@@ -39,13 +39,13 @@ namespace Inventor
         }
         public bool Visible
         {
-            get => !Owner.Views.Active.Hidden.Contains(Name);
-            set { if (value) Owner.Views.Active.Hidden.Remove(Name); else Owner.Views.Active.Hidden.Add(Name); Owner.Doc.Changed(); }
+            get => !Owner.RepresentationsManager.Active.Hidden.Contains(Name);
+            set { if (value) Owner.RepresentationsManager.Active.Hidden.Remove(Name); else Owner.RepresentationsManager.Active.Hidden.Add(Name); Owner.Doc.Changed(); }
         }
         public Asset Appearance
         {
-            get { string a; return Owner.Views.Active.Looks.TryGetValue(Name, out a) ? Owner.Doc.Assets.FirstOrDefault(x => x.DisplayName == a) : null; }
-            set { Owner.Views.Active.Looks[Name] = value.DisplayName; Owner.Doc.Changed(); }
+            get { string a; return Owner.RepresentationsManager.Active.Looks.TryGetValue(Name, out a) ? Owner.Doc.Assets.FirstOrDefault(x => x.DisplayName == a) : null; }
+            set { Owner.RepresentationsManager.Active.Looks[Name] = value.DisplayName; Owner.Doc.Changed(); }
         }
         public void Delete()
         {
@@ -166,11 +166,10 @@ namespace Inventor
         public AssemblyConstraints Constraints { get; } = new AssemblyConstraints();
         public AssemblyFeatures Features { get; } = new AssemblyFeatures();
         public RepresentationsManager RepresentationsManager { get; } = new RepresentationsManager();
-        internal RepresentationsManager Views => RepresentationsManager;
 
         internal AssemblyComponentDefinition(AssemblyDocument doc, System.Xml.Linq.XElement x)
         {
-            Doc = doc; Occurrences.Owner = this; Constraints.Doc = doc; Views.Doc = doc; Views.DesignViewRepresentations.Owner = Views;
+            Doc = doc; Occurrences.Owner = this; Constraints.Doc = doc; RepresentationsManager.Doc = doc; RepresentationsManager.DesignViewRepresentations.Owner = RepresentationsManager;
             Features.ExtrudeFeatures = new ExtrudeFeatures { Owner = this };
             string dir = System.IO.Path.GetDirectoryName(doc.FullFileName);
             foreach (XElement e in x.Elements("occurrence"))
@@ -194,17 +193,17 @@ namespace Inventor
             }
             foreach (XElement e in x.Elements("view"))
             {
-                var v = new DesignViewRepresentation { Owner = Views, Name = Xml.S(e, "name") };
+                var v = new DesignViewRepresentation { Owner = RepresentationsManager, Name = Xml.S(e, "name") };
                 foreach (XElement o in e.Elements("occurrence"))
                 {
                     if (!Xml.Visible(o)) v.Hidden.Add(Xml.S(o, "name"));
                     if (o.Attribute("appearance") != null) v.Looks[Xml.S(o, "name")] = Xml.S(o, "appearance");
                 }
-                Views.DesignViewRepresentations.List.Add(v);
-                if ((bool?)e.Attribute("active") ?? false) Views.Active = v;
+                RepresentationsManager.DesignViewRepresentations.List.Add(v);
+                if ((bool?)e.Attribute("active") ?? false) RepresentationsManager.Active = v;
             }
-            if (Views.DesignViewRepresentations.Count == 0) Views.DesignViewRepresentations.List.Add(new DesignViewRepresentation { Owner = Views, Name = "Default" });
-            if (Views.Active == null) Views.Active = Views.DesignViewRepresentations[1];
+            if (RepresentationsManager.DesignViewRepresentations.Count == 0) RepresentationsManager.DesignViewRepresentations.List.Add(new DesignViewRepresentation { Owner = RepresentationsManager, Name = "Default" });
+            if (RepresentationsManager.Active == null) RepresentationsManager.Active = RepresentationsManager.DesignViewRepresentations[1];
         }
 
         internal XElement ToXml(XElement x)
@@ -217,7 +216,7 @@ namespace Inventor
                 new XAttribute("a", c.A), new XAttribute("b", c.B), new XAttribute("offset", c.Offset.ToString("R", CultureInfo.InvariantCulture)))));
             x.Add(Features.ExtrudeFeatures.Select(f => new XElement("extrude", new XAttribute("name", f.Name), new XAttribute("sketch", f.Sketch), new XAttribute("distance", f.Distance),
                 new XAttribute("direction", f.Direction), new XAttribute("participants", string.Join("|", f.Taking)))));
-            x.Add(Views.DesignViewRepresentations.Select(v => new XElement("view", new XAttribute("name", v.Name), new XAttribute("active", v == Views.Active),
+            x.Add(RepresentationsManager.DesignViewRepresentations.Select(v => new XElement("view", new XAttribute("name", v.Name), new XAttribute("active", v == RepresentationsManager.Active),
                 Occurrences.Where(o => v.Hidden.Contains(o.Name) || v.Looks.ContainsKey(o.Name)).Select(o => new XElement("occurrence", new XAttribute("name", o.Name),
                     new XAttribute("visible", !v.Hidden.Contains(o.Name)), v.Looks.ContainsKey(o.Name) ? new XAttribute("appearance", v.Looks[o.Name]) : null)))));
             return x;
