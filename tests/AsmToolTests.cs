@@ -36,6 +36,16 @@ public class AsmToolTests
     }
 
     [Fact]
+    public void StageStubsSkipsAManholeStumpThatPlaceStumpConstrained()
+    {
+        File.WriteAllText(P("tank.iam"), "<assembly><occurrence name=\"dish:1\" file=\"dish.ipt\" at=\"0 0 0\" /><occurrence name=\"stump:1\" file=\"stump.ipt\" at=\"0 40 0\" />" +
+            "<constraint type=\"Mate\" name=\"N1_AXIS_Stump_Axis\" a=\"stump:1/Y Axis\" b=\"dish:1/N1_AXIS\" offset=\"0\" /></assembly>");
+        Assert.Equal(0, Stage("N1|stump.ipt|0|MANHOLE"));
+        Assert.Contains("== N1 already carries stump constraints - skipped", output);
+        Assert.DoesNotContain("stump:2", File.ReadAllText(P("tank.iam")));
+    }
+
+    [Fact]
     public void StageStubsChoosesTheStubEndAgainstTheNeck()
     {
         Assert.Equal(0, Stage("N2|stub-400.ipt*400;stub-600.ipt*600|1200\nM|stub-400.ipt*400;stub-600.ipt*600|1000\nN3|stub-400.ipt*400;stub-600.ipt*600|700"));

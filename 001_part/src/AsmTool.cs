@@ -160,9 +160,9 @@ static class AsmTool
                 if (kind == "MANHOLE")
                 {
                     bool done = false;
-                    // The presence of any N1_Stump_ constraint marks the manhole as done, so a
-                    // rerun never adds a second stump.
-                    foreach (AssemblyConstraint a in acd.Constraints) if (a.Name.StartsWith("N1_Stump_")) { done = true; break; }
+                    // The presence of any N1_Stump_ or N1_AXIS_Stump_ (place-stump) constraint marks
+                    // the manhole as done, so a rerun never adds a second stump.
+                    foreach (AssemblyConstraint a in acd.Constraints) if (a.Name.StartsWith("N1_Stump_") || a.Name.StartsWith("N1_AXIS_Stump_")) { done = true; break; }
                     if (done) { Log("== N1 already carries stump constraints - skipped"); continue; }
                     if (DoManholeStump(inv, doc, acd, dish, stubPath)) { ok++; Log("== N1 ok: manhole stump (rule 7.8)"); }
                     else { bad++; Log("== N1 manhole stump FAILED"); }
