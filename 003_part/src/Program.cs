@@ -53,6 +53,8 @@ class Program
         } else { try { silentWas = inv.SilentOperation; } catch { } }
 
         PartDocument doc = null;
+        // Every return and exception below passes the finally, which quits an owned instance.
+        try {
         if (docFile != null) {
             foreach (Document d in inv.Documents)
                 if (string.Equals(d.FullFileName, docFile, StringComparison.OrdinalIgnoreCase)) doc = d as PartDocument;
@@ -73,8 +75,8 @@ class Program
         Log("document: " + System.IO.Path.GetFileName(doc.FullFileName));
 
         int rc = 0;
-        // An empty pos throws here. The check on args counts flags, not positionals.
-        if (pos[0] == "-batch") {
+        // The check on args counts flags, not positionals; with none the usage below answers.
+        if (pos.Count > 0 && pos[0] == "-batch") {
             if (pos.Count < 3) { Log("usage: -batch <layout.json> <dishThk>"); return 2; }
             rc = Batch(inv, doc, pos[1], double.Parse(pos[2]), noSave);
         } else {
@@ -95,11 +97,13 @@ class Program
             }
         }
 
+        return rc;
+        } finally {
         // Closing with true skips the save prompt. Without -nosave the part was already saved
         // above.
         if (owned) { try { doc.Close(true); } catch { } try { inv.Quit(); } catch { } }
         else { try { inv.SilentOperation = silentWas; } catch { } }
-        return rc;
+        }
     }
 
     /// Fillet every nozzle listed in a layout JSON: outer (radii less the dish
