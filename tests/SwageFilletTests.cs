@@ -62,6 +62,20 @@ public class SwageFilletTests
     }
 
     [Fact]
+    public void BatchReadsJsonRadiiWhateverTheCultureAndBuildsOnlyAMissingFillet()
+    {
+        File.WriteAllText(Path.Combine(dir, "layout.json"), "[{ \"tag\": \"N2\", \"dn\": 150, \"swageCentre\": 80.5, \"swageRim\": 50 }]");
+        Assert.Equal(0, Swage("N2", "outer", "77", "47", "-file", Path.Combine(dir, "dish.ipt")));
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.Equal(0, Swage("-batch", Path.Combine(dir, "layout.json"), "3", "-file", Path.Combine(dir, "dish.ipt"))); }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        Assert.Contains("N2_R2 built VARIABLE centre 80,50 mm", output);
+        Assert.DoesNotContain("N2_R1 built", output);
+        Assert.Equal(2, Part.Split('\n').Count(l => l.Contains("<fillet name=\"")));
+    }
+
+    [Fact]
     public void BatchFallsBackToConstantAndExits8WhenAnyFails()
     {
         Assert.Equal(8, Swage("-batch", Path.Combine(dir, "layout.json"), "50", "-nosave"));

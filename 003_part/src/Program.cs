@@ -128,9 +128,9 @@ class Program
             else if (dn >= 200)         { so = 70.0;  si = 45.0; }
             else                        { so = 60.0;  si = 40.0; }
             Match co = Regex.Match(obj, @"""swageCentre""\s*:\s*([0-9.]+)"), ro = Regex.Match(obj, @"""swageRim""\s*:\s*([0-9.]+)");
-            // The numbers are parsed with the current culture, and the pattern accepts only
+            // JSON numbers use a dot whatever the culture, and the pattern accepts only
             // unsigned digits and dots.
-            if (co.Success) so = double.Parse(co.Groups[1].Value); if (ro.Success) si = double.Parse(ro.Groups[1].Value);
+            if (co.Success) so = double.Parse(co.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture); if (ro.Success) si = double.Parse(ro.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
             nozzles.Add(Tuple.Create(t, dn, so, si));
         }
         Log("batch: " + nozzles.Count + " nozzles, dishThk=" + thk);
@@ -143,24 +143,24 @@ class Program
             foreach (PartFeature f in doc.ComponentDefinition.Features)
                 if (f.Name == tag + "_R1") oDone = true;
                 else if (f.Name == tag + "_R2") iDone = true;
-            // A nozzle is skipped only when both features exist. With one present both are
-            // attempted again, and a name clash leaves the new feature under its default name.
+            // A nozzle is skipped when both features exist. With one present only the other is
+            // built, and the one there counts as built.
             if (oDone && iDone) { Log("   " + tag + "_R1/_R2 already built - skipped"); built += 2; continue; }
             int oRc, iRc;
             if (mirror) {
                 // The outer radius is clamped to at least 1.0, so a dish thicker than the radius
                 // still yields a fillet.
-                oRc = BuildConstant(inv, doc, tag, "outer", Math.Max(1.0, so - thk));
-                iRc = BuildConstant(inv, doc, tag, "inner", so);
+                oRc = oDone ? 0 : BuildConstant(inv, doc, tag, "outer", Math.Max(1.0, so - thk));
+                iRc = iDone ? 0 : BuildConstant(inv, doc, tag, "inner", so);
                 // Code 5 means no junction edges were found for this surface.
                 if (iRc == 5)
                     Log("   M inner: NO BORE RING - the agitator bore is blind (M_CUT did not pierce the dish); rebuild with build_agitator_revolve.ps1 (600 mm cut)");
             } else {
-                oRc = BuildOne(inv, doc, tag, "outer", so - thk, si - thk);
+                oRc = oDone ? 0 : BuildOne(inv, doc, tag, "outer", so - thk, si - thk);
                 // Codes 6 and 7 mean no centre crossing, or the API rejected the variable fillet.
                 // The fallback is a constant fillet at the rim radius.
                 if (oRc == 6 || oRc == 7) { Log("   outer variable refused -> trying CONSTANT " + (si - thk)); oRc = BuildConstant(inv, doc, tag, "outer", si - thk); }
-                iRc = BuildOne(inv, doc, tag, "inner", so, si);
+                iRc = iDone ? 0 : BuildOne(inv, doc, tag, "inner", so, si);
                 if (iRc == 6 || iRc == 7) { Log("   inner variable refused -> trying CONSTANT " + si); iRc = BuildConstant(inv, doc, tag, "inner", si); }
             }
             if (oRc == 0) built++; else failed++;
