@@ -71,7 +71,7 @@ public class SetupTests
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
         Form wiz = WaitForForm(f => f.Text.Contains("Setup"));
-        Assert.EndsWith("Setup " + File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../002_part/payload/VERSION")).Trim(), wiz.Text);
+        Assert.EndsWith("Setup " + File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../Setup/payload/VERSION")).Trim(), wiz.Text);
         Button install = Field<Button>(wiz, "bInstall");
         TextBox log = Field<TextBox>(wiz, "tLog");
 
