@@ -455,8 +455,6 @@ static class AsmTool
         }
     }
 
-    static object Proxy2(ComponentOccurrence occ, object ent) { object p; occ.CreateGeometryProxy(ent, out p); return p; }
-
     static uint GetInventorPid(Inventor.Application inv)
     {
         try { uint pid; GetWindowThreadProcessId((IntPtr)inv.MainFrameHWND, out pid); return pid; }
@@ -548,7 +546,7 @@ static class AsmTool
         foreach (PlanarSketch s in acd.Sketches) if (s.Name == tag + "_STUB_SKETCH") { cs = s; break; }
         if (cs == null)
         {
-            cs = acd.Sketches.Add(Proxy2(dish, dishSec), false);
+            cs = acd.Sketches.Add(Proxy(dish, dishSec), false);
             cs.Name = tag + "_STUB_SKETCH";
         }
 
@@ -724,7 +722,7 @@ static class AsmTool
         int failures = 0;
         try
         {
-            FlushConstraint f1 = acd.Constraints.AddFlushConstraint(Proxy2(mo, Plane(mDef, "XZ Plane")), Proxy2(dish, manHT), 0.0, Missing.Value, Missing.Value);
+            FlushConstraint f1 = acd.Constraints.AddFlushConstraint(Proxy(mo, Plane(mDef, "XZ Plane")), Proxy(dish, manHT), 0.0, Missing.Value, Missing.Value);
             f1.Name = "N1_Stump_HT";
         }
         catch (Exception e)
@@ -732,7 +730,7 @@ static class AsmTool
             Log("   HT flush: " + e.Message.Split('\n')[0] + " -> MATE");
             try
             {
-                MateConstraint m1 = acd.Constraints.AddMateConstraint(Proxy2(mo, Plane(mDef, "XZ Plane")), Proxy2(dish, manHT), 0.0,
+                MateConstraint m1 = acd.Constraints.AddMateConstraint(Proxy(mo, Plane(mDef, "XZ Plane")), Proxy(dish, manHT), 0.0,
                     InferredTypeEnum.kNoInference, InferredTypeEnum.kNoInference, Missing.Value, Missing.Value);
                 m1.Name = "N1_Stump_HT";
             }
@@ -740,14 +738,14 @@ static class AsmTool
         }
         try
         {
-            MateConstraint m2 = acd.Constraints.AddMateConstraint(Proxy2(mo, Plane(mDef, "XY Plane")), Proxy2(dish, nPl), 0.0,
+            MateConstraint m2 = acd.Constraints.AddMateConstraint(Proxy(mo, Plane(mDef, "XY Plane")), Proxy(dish, nPl), 0.0,
                 InferredTypeEnum.kNoInference, InferredTypeEnum.kNoInference, Missing.Value, Missing.Value);
             m2.Name = "N1_Stump_Clock";
         }
         catch { failures++; }
         try
         {
-            MateConstraint m3 = acd.Constraints.AddMateConstraint(Proxy2(mo, Axis(mDef, "Y Axis")), Proxy2(dish, manAx), 0.0,
+            MateConstraint m3 = acd.Constraints.AddMateConstraint(Proxy(mo, Axis(mDef, "Y Axis")), Proxy(dish, manAx), 0.0,
                 InferredTypeEnum.kNoInference, InferredTypeEnum.kNoInference, Missing.Value, Missing.Value);
             m3.Name = "N1_Stump_Axis";
         }
@@ -809,14 +807,14 @@ static class AsmTool
         object fDef = fo.Definition;
         try
         {
-            MateConstraint m1 = acd.Constraints.AddMateConstraint(Proxy2(fo, Axis(fDef, "Y Axis")), Proxy2(dish, axis), 0.0,
+            MateConstraint m1 = acd.Constraints.AddMateConstraint(Proxy(fo, Axis(fDef, "Y Axis")), Proxy(dish, axis), 0.0,
                 InferredTypeEnum.kNoInference, InferredTypeEnum.kNoInference, Missing.Value, Missing.Value);
             m1.Name = tag + "_Flange_Axis";
         }
         catch (Exception e) { Log("   flange axis mate: " + e.Message.Split('\n')[0]); DropFlange(acd, fo, tag); return false; }
         try
         {
-            FlushConstraint f1 = acd.Constraints.AddFlushConstraint(Proxy2(fo, Plane(fDef, "XZ Plane")), Proxy2(dish, hp), 0.0, Missing.Value, Missing.Value);
+            FlushConstraint f1 = acd.Constraints.AddFlushConstraint(Proxy(fo, Plane(fDef, "XZ Plane")), Proxy(dish, hp), 0.0, Missing.Value, Missing.Value);
             f1.Name = tag + "_Flange_HT";
         }
         catch (Exception e)
@@ -824,7 +822,7 @@ static class AsmTool
             Log("   flange HT flush: " + e.Message.Split('\n')[0] + " -> MATE");
             try
             {
-                MateConstraint m1 = acd.Constraints.AddMateConstraint(Proxy2(fo, Plane(fDef, "XZ Plane")), Proxy2(dish, hp), 0.0,
+                MateConstraint m1 = acd.Constraints.AddMateConstraint(Proxy(fo, Plane(fDef, "XZ Plane")), Proxy(dish, hp), 0.0,
                     InferredTypeEnum.kNoInference, InferredTypeEnum.kNoInference, Missing.Value, Missing.Value);
                 m1.Name = tag + "_Flange_HT";
             }
@@ -841,7 +839,7 @@ static class AsmTool
                 try
                 {
                     c.Delete();
-                    MateConstraint m2 = acd.Constraints.AddMateConstraint(Proxy2(fo, Plane(fDef, "XZ Plane")), Proxy2(dish, hp), 0.0,
+                    MateConstraint m2 = acd.Constraints.AddMateConstraint(Proxy(fo, Plane(fDef, "XZ Plane")), Proxy(dish, hp), 0.0,
                         InferredTypeEnum.kNoInference, InferredTypeEnum.kNoInference, Missing.Value, Missing.Value);
                     m2.Name = tag + "_Flange_HT";
                     doc.Update();
@@ -856,7 +854,7 @@ static class AsmTool
             AssemblyConstraint clock = null;
             try
             {
-                clock = (AssemblyConstraint)acd.Constraints.AddFlushConstraint(Proxy2(fo, Plane(fDef, "XY Plane")), Proxy2(dish, tagPl), 0.0, Missing.Value, Missing.Value);
+                clock = (AssemblyConstraint)acd.Constraints.AddFlushConstraint(Proxy(fo, Plane(fDef, "XY Plane")), Proxy(dish, tagPl), 0.0, Missing.Value, Missing.Value);
                 clock.Name = tag + "_Flange_Clock";
                 doc.Update();
             }
