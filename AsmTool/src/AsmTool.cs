@@ -177,9 +177,9 @@ static class AsmTool
                     if (done) { Log("== " + tag + " already carries flange constraints - skipped"); continue; }
                     // occurrences of this flange file already in the assembly - a failed run
                     // removes only the ones it added itself
-                    System.Collections.Generic.HashSet<ComponentOccurrence> dishOccs = new System.Collections.Generic.HashSet<ComponentOccurrence>();
+                    System.Collections.Generic.HashSet<ComponentOccurrence> priorOccs = new System.Collections.Generic.HashSet<ComponentOccurrence>();
                     foreach (ComponentOccurrence d in acd.Occurrences)
-                        try { if (string.Equals(((Document)d.Definition.Document).FullFileName, stubPath, StringComparison.OrdinalIgnoreCase)) dishOccs.Add(d); } catch { }
+                        try { if (string.Equals(((Document)d.Definition.Document).FullFileName, stubPath, StringComparison.OrdinalIgnoreCase)) priorOccs.Add(d); } catch { }
                     try
                     {
                         if (DoBodyFlange(inv, doc, acd, dish, tag, stubPath, offMm)) { ok++; Log("== " + tag + " ok: body flange " + Path.GetFileName(stubPath) + ", face at XZ + " + offMm.ToString("F0") + " mm"); }
@@ -192,7 +192,7 @@ static class AsmTool
                         // Candidates are gathered into a list first, because deleting inside the
                         // Occurrences loop would change the collection being enumerated.
                         foreach (ComponentOccurrence d in acd.Occurrences)
-                            try { if (!dishOccs.Contains(d) && string.Equals(((Document)d.Definition.Document).FullFileName, stubPath, StringComparison.OrdinalIgnoreCase)) doomed.Add(d); } catch { }
+                            try { if (!priorOccs.Contains(d) && string.Equals(((Document)d.Definition.Document).FullFileName, stubPath, StringComparison.OrdinalIgnoreCase)) doomed.Add(d); } catch { }
                         foreach (ComponentOccurrence d in doomed) DropFlange(acd, d, tag);
                     }
                     continue;
@@ -207,8 +207,8 @@ static class AsmTool
                     // candidate list: "path*len;path*len" - pick the first stub whose
                     // bottom reaches the tag's neck (low point of the trim-sketch slant); when none
                     // does, fall back to the longest and warn
-                    Inventor.PartComponentDefinition dishPd53 = dish.Definition as Inventor.PartComponentDefinition;
-                    double neckLow = (dishPd53 != null) ? NeckLowRL(dishPd53, tag) : double.NaN;
+                    Inventor.PartComponentDefinition dishPd = dish.Definition as Inventor.PartComponentDefinition;
+                    double neckLow = (dishPd != null) ? NeckLowRL(dishPd, tag) : double.NaN;
                     string[] cand = stubPath.Split(';');
                     string chosen = null; double chosenLen = 0; string chosenWhy = "";
                     string shortest = null; double shortestLen = 0;
@@ -280,8 +280,8 @@ static class AsmTool
                     {
                         try
                         {
-                            Inventor.PartComponentDefinition dish44 = dishDef as Inventor.PartComponentDefinition;
-                            if (dish44 == null) { Log("== " + tag + " dish is not a part - FAILED"); try { stub.Delete(); } catch { } bad++; continue; }
+                            Inventor.PartComponentDefinition dishPd = dishDef as Inventor.PartComponentDefinition;
+                            if (dishPd == null) { Log("== " + tag + " dish is not a part - FAILED"); try { stub.Delete(); } catch { } bad++; continue; }
                             Inventor.UnitVector d1 = dishAx.Line.Direction;
                             Inventor.Point rp = dishAx.Line.RootPoint;
                             double ux = d1.X, uy = d1.Y, uz = d1.Z;
@@ -302,16 +302,16 @@ static class AsmTool
                             // -36.5 by the choice of tt.
                             double py = -36.5 + (offMm / 10.0) * uy;            //   on RL, along the tilt
                             double pz = rp.Z + tt * uz + (offMm / 10.0) * uz;
-                            Inventor.WorkPoint hp = dish44.WorkPoints.AddFixed(tg.CreatePoint(px, py, pz), false); hp.Visible = false;
-                            hTilt = dish44.WorkPlanes.AddByNormalToCurve(dishAx, hp, false);
+                            Inventor.WorkPoint hp = dishPd.WorkPoints.AddFixed(tg.CreatePoint(px, py, pz), false); hp.Visible = false;
+                            hTilt = dishPd.WorkPlanes.AddByNormalToCurve(dishAx, hp, false);
                             hTilt.Name = tag + "_HT";
                             try { hTilt.Visible = false; } catch { }
                             // The tilt datum is stored in the dish part, so the part is saved to
                             // keep it. A failed save leaves it in memory only.
-                            try { Inventor.Document dD44 = (Document)dish44.Document; dD44.Update(); dD44.Save2(false, Missing.Value); } catch { }
+                            try { Inventor.Document dishDoc = (Document)dishPd.Document; dishDoc.Update(); dishDoc.Save2(false, Missing.Value); } catch { }
                             Log("   " + tag + "_HT: normal to the tilted axis at RL-pierce + " + offMm.ToString("F0") + " mm along it -> (" + (px * 10.0).ToString("F1") + "," + (py * 10.0).ToString("F1") + "," + (pz * 10.0).ToString("F1") + ") mm");
                         }
-                        catch (Exception e44) { Log("== " + tag + " HT datum FAILED: " + e44.Message.Split('\n')[0]); try { stub.Delete(); } catch { } bad++; continue; }
+                        catch (Exception e) { Log("== " + tag + " HT datum FAILED: " + e.Message.Split('\n')[0]); try { stub.Delete(); } catch { } bad++; continue; }
                     }
                 }
                 try
@@ -331,9 +331,9 @@ static class AsmTool
                             FlushConstraint f2 = acd.Constraints.AddFlushConstraint(Proxy(stub, Plane(stubDef, "XZ Plane")), Proxy(dish, hTilt), 0.0, Missing.Value, Missing.Value);
                             f2.Name = tag + "_Stub_RL";
                         }
-                        catch (Exception e45)
+                        catch (Exception e)
                         {
-                            Log("   HT flush: " + e45.Message.Split('\n')[0] + " -> MATE");
+                            Log("   HT flush: " + e.Message.Split('\n')[0] + " -> MATE");
                             MateConstraint f2 = acd.Constraints.AddMateConstraint(Proxy(stub, Plane(stubDef, "XZ Plane")), Proxy(dish, hTilt), 0.0,
                                 InferredTypeEnum.kNoInference, InferredTypeEnum.kNoInference, Missing.Value, Missing.Value);
                             f2.Name = tag + "_Stub_RL";
@@ -351,14 +351,14 @@ static class AsmTool
                 try { doc.Update(); } catch { }
 
                 // per-constraint health
-                int bad2 = 0;
+                int sick = 0;
                 foreach (AssemblyConstraint a in acd.Constraints)
                     if (a.Name.StartsWith(tag + "_Stub_"))
                     {
                         bool h = false; try { h = a.HealthStatus == HealthStatusEnum.kUpToDateHealth; } catch { }
-                        if (!h) { bad2++; Log("   SICK: " + a.Name); }
+                        if (!h) { sick++; Log("   SICK: " + a.Name); }
                     }
-                if (bad2 > 0 && kind == "STUBTILT")
+                if (sick > 0 && kind == "STUBTILT")
                 {
                     // a sick RL constraint on the tilt datum is retried as MATE
                     AssemblyConstraint rlc = null;
@@ -367,16 +367,16 @@ static class AsmTool
                     foreach (AssemblyConstraint a in acd.Constraints) if (a.Name == tag + "_Stub_RL") { bool h = false; try { h = a.HealthStatus == HealthStatusEnum.kUpToDateHealth; } catch { } if (!h) rlc = a; }
                     if (rlc != null)
                     {
-                        // bad2 is reset and recounted over all <tag>_Stub_ constraints after the
+                        // sick is reset and recounted over all <tag>_Stub_ constraints after the
                         // MATE retry, so the result reflects the new state.
-                        try { rlc.Delete(); Inventor.MateConstraint m45 = acd.Constraints.AddMateConstraint(Proxy(stub, Plane(stubDef, "XZ Plane")), Proxy(dish, hTilt), 0.0, InferredTypeEnum.kNoInference, InferredTypeEnum.kNoInference, Missing.Value, Missing.Value); m45.Name = tag + "_Stub_RL"; doc.Update(); bad2 = 0;
+                        try { rlc.Delete(); Inventor.MateConstraint m = acd.Constraints.AddMateConstraint(Proxy(stub, Plane(stubDef, "XZ Plane")), Proxy(dish, hTilt), 0.0, InferredTypeEnum.kNoInference, InferredTypeEnum.kNoInference, Missing.Value, Missing.Value); m.Name = tag + "_Stub_RL"; doc.Update(); sick = 0;
                             foreach (AssemblyConstraint a in acd.Constraints)
-                                if (a.Name.StartsWith(tag + "_Stub_")) { bool h = false; try { h = a.HealthStatus == HealthStatusEnum.kUpToDateHealth; } catch { } if (!h) { bad2++; Log("   SICK after MATE retry: " + a.Name); } }
-                            if (bad2 == 0) Log("   " + tag + "_Stub_RL: FLUSH was sick -> healthy as MATE"); }
-                        catch (Exception e46) { Log("   MATE retry failed: " + e46.Message.Split('\n')[0]); }
+                                if (a.Name.StartsWith(tag + "_Stub_")) { bool h = false; try { h = a.HealthStatus == HealthStatusEnum.kUpToDateHealth; } catch { } if (!h) { sick++; Log("   SICK after MATE retry: " + a.Name); } }
+                            if (sick == 0) Log("   " + tag + "_Stub_RL: FLUSH was sick -> healthy as MATE"); }
+                        catch (Exception e) { Log("   MATE retry failed: " + e.Message.Split('\n')[0]); }
                     }
                 }
-                if (bad2 > 0) { bad++; Log("== " + tag + " NOT healthy"); }
+                if (sick > 0) { bad++; Log("== " + tag + " NOT healthy"); }
                 else
                 {
                     ok++; Log("== " + tag + " ok: " + Path.GetFileName(stubPath) + " @ RL+" + offMm.ToString("F0"));
@@ -627,7 +627,7 @@ static class AsmTool
         ed.SetDistanceExtent(slabMm.ToString("F0") + " mm", PartFeatureExtentDirectionEnum.kSymmetricExtentDirection);
         ExtrudeFeature ef = acd.Features.ExtrudeFeatures.Add(ed);
         // the cut belongs to THIS stub only - every other participant is removed
-        System.Collections.Generic.List<ComponentOccurrence> baked = new System.Collections.Generic.List<ComponentOccurrence>();
+        System.Collections.Generic.List<ComponentOccurrence> others = new System.Collections.Generic.List<ComponentOccurrence>();
         int kept = 0;
         // Participants are collected first and removed afterwards, so the collection is not
         // changed while it is being enumerated.
@@ -637,9 +637,9 @@ static class AsmTool
             // Name equality and sub-occurrence membership also count as the stub, so parts inside
             // the stub assembly keep the cut.
             try { isStub = ReferenceEquals(o, stub) || o.Name == stub.Name || IsUnder(o, stub); } catch { }
-            if (isStub) kept++; else baked.Add(o);
+            if (isStub) kept++; else others.Add(o);
         }
-        foreach (ComponentOccurrence o in baked) ef.RemoveParticipant(o);
+        foreach (ComponentOccurrence o in others) ef.RemoveParticipant(o);
         if (kept == 0) Log("   mitre " + tag + ": WARNING - the stub was not among the cut participants");
         ef.Name = tag + "_STUB_MITRE";
         try { doc.Update(); } catch { }
@@ -940,15 +940,15 @@ static class AsmTool
     {
         // the dish part's active appearance, copied onto the assembly doc so every
         // occurrence can reference it
-        Inventor.Asset stub = null;
+        Inventor.Asset dishAsset = null;
         // Any failure, including a dish that is not a part, skips the overrides and returns 0.
-        try { stub = ((Inventor.PartDocument)((Inventor.PartComponentDefinition)dish.Definition).Document).ActiveAppearance; } catch { }
-        if (stub == null) { Log("   appearance: dish asset unreadable - skipped"); return 0; }
+        try { dishAsset = ((Inventor.PartDocument)((Inventor.PartComponentDefinition)dish.Definition).Document).ActiveAppearance; } catch { }
+        if (dishAsset == null) { Log("   appearance: dish asset unreadable - skipped"); return 0; }
         Inventor.Asset local = null;
-        foreach (Inventor.Asset a in doc.Assets) if (a.DisplayName == stub.DisplayName) { local = a; break; }
+        foreach (Inventor.Asset a in doc.Assets) if (a.DisplayName == dishAsset.DisplayName) { local = a; break; }
         // The asset is matched by display name. It is copied onto the assembly only when no asset
         // with that name exists yet.
-        if (local == null) local = stub.CopyTo(doc, Missing.Value);
+        if (local == null) local = dishAsset.CopyTo(doc, Missing.Value);
 
         // the overrides are set while the "Stubbed" design view is active so they persist there
         try
@@ -1168,8 +1168,8 @@ static class AsmTool
             if (args.Length < 5) { Log("usage: stub <docKey> <tag> <occKey> <offsetMm>"); return 2; }
             string tag = args[2];
             ComponentOccurrence dish = acd.Occurrences[1];
-            ComponentOccurrence stump = FindOcc(acd, args[3], 2);
-            if (stump == null) { Log("no occurrence matching: " + args[3]); return 4; }
+            ComponentOccurrence stub = FindOcc(acd, args[3], 2);
+            if (stub == null) { Log("no occurrence matching: " + args[3]); return 4; }
             double off;
             if (!double.TryParse(args[4], out off)) { Log("bad offsetMm: " + args[4]); return 2; }
             // The offset is converted from mm to cm for the API. For example, 750 becomes 75.0.
@@ -1183,16 +1183,16 @@ static class AsmTool
             if (dishSec == null) { Log(tag + "_SECTION missing on the dish"); return 4; }
             if (rl == null) { Log("RL_plane missing in the assembly (engineer creates it, rule 7.5)"); return 4; }
 
-            object stumpDef = stump.Definition;
-            WorkAxis stumpAxis = Axis(stumpDef, "Y Axis");
-            WorkPlane stumpXY = Plane(stumpDef, "XY Plane");
-            WorkPlane stumpXZ = Plane(stumpDef, "XZ Plane");
+            object stubDef = stub.Definition;
+            WorkAxis stubAxis = Axis(stubDef, "Y Axis");
+            WorkPlane stubXY = Plane(stubDef, "XY Plane");
+            WorkPlane stubXZ = Plane(stubDef, "XZ Plane");
 
             object cDishAx = Proxy(dish, dishAx);
             object cDishSec = Proxy(dish, dishSec);
-            object cStumpAx = Proxy(stump, stumpAxis);
-            object cStumpXY = Proxy(stump, stumpXY);
-            object cStumpXZ = Proxy(stump, stumpXZ);
+            object cStubAx = Proxy(stub, stubAxis);
+            object cStubXY = Proxy(stub, stubXY);
+            object cStubXZ = Proxy(stub, stubXZ);
 
             // restart-safe: skip constraints that already exist under this tag
             System.Collections.Generic.HashSet<string> have = new System.Collections.Generic.HashSet<string>();
@@ -1203,7 +1203,7 @@ static class AsmTool
             if (have.Contains(tag + "_Stub_Axis")) Log("1. " + tag + "_Stub_Axis already present - skipped");
             else try
             {
-                MateConstraint m1 = acd.Constraints.AddMateConstraint(cStumpAx, cDishAx, 0.0,
+                MateConstraint m1 = acd.Constraints.AddMateConstraint(cStubAx, cDishAx, 0.0,
                     InferredTypeEnum.kNoInference, InferredTypeEnum.kNoInference, Missing.Value, Missing.Value);
                 m1.Name = tag + "_Stub_Axis";
                 Log("1. " + tag + "_AXIS <-> stub Y MATE ok");
@@ -1213,7 +1213,7 @@ static class AsmTool
             if (have.Contains(tag + "_Stub_Section")) Log("2. " + tag + "_Stub_Section already present - skipped");
             else try
             {
-                FlushConstraint f1 = acd.Constraints.AddFlushConstraint(cStumpXY, cDishSec, 0.0, Missing.Value, Missing.Value);
+                FlushConstraint f1 = acd.Constraints.AddFlushConstraint(cStubXY, cDishSec, 0.0, Missing.Value, Missing.Value);
                 f1.Name = tag + "_Stub_Section";
                 Log("2. " + tag + "_SECTION <-> stub XY FLUSH ok");
             }
@@ -1222,7 +1222,7 @@ static class AsmTool
             if (have.Contains(tag + "_Stub_RL")) Log("3. " + tag + "_Stub_RL already present - skipped");
             else try
             {
-                FlushConstraint f1 = acd.Constraints.AddFlushConstraint(rl, cStumpXZ, off, Missing.Value, Missing.Value);
+                FlushConstraint f1 = acd.Constraints.AddFlushConstraint(rl, cStubXZ, off, Missing.Value, Missing.Value);
                 f1.Name = tag + "_Stub_RL";
                 Log("3. RL_plane <-> stub XZ FLUSH offset " + (off * 10.0).ToString("F0") + " mm ok");
             }
@@ -1399,37 +1399,37 @@ static class AsmTool
             // re-orient a stump flipped by 180 deg: delete the <tag>_Stump_XY constraint and
             // re-add the same pair with the other type (FLUSH <-> MATE)
             if (args.Length < 3) { Log("usage: flip-stump <docKey> <dishAxisName> [occKey] [dishPlaneName]"); return 2; }
-            string tag2 = args[2];
-            string patt2 = (args.Length >= 4) ? args[3] : "";
+            string dishAxisName = args[2];
+            string patt = (args.Length >= 4) ? args[3] : "";
             ComponentOccurrence dish = acd.Occurrences[1];
-            ComponentOccurrence stump = FindOcc(acd, patt2, 2);
-            if (stump == null) { Log("no stump occurrence matching: " + patt2); return 4; }
+            ComponentOccurrence stump = FindOcc(acd, patt, 2);
+            if (stump == null) { Log("no stump occurrence matching: " + patt); return 4; }
             string planeA = (args.Length >= 5) ? args[4] : "XY Plane";
             string planeF = "XY Plane"; // the stump's own XY plane
-            object dishDef2 = dish.Definition;
-            WorkPlane p1 = Plane(dishDef2, planeA);
+            object dishDef = dish.Definition;
+            WorkPlane p1 = Plane(dishDef, planeA);
             WorkPlane p2 = Plane(stump.Definition, planeF);
             if (p1 == null) { Log(planeA + " missing on the dish"); return 4; }
-            string target = tag2 + "_Stump_XY";
-            AssemblyConstraint xz = null;
-            foreach (AssemblyConstraint c in acd.Constraints) if (c.Name == target) xz = c;
-            if (xz == null) { Log("constraint not found: " + target); return 4; }
+            string target = dishAxisName + "_Stump_XY";
+            AssemblyConstraint current = null;
+            foreach (AssemblyConstraint c in acd.Constraints) if (c.Name == target) current = c;
+            if (current == null) { Log("constraint not found: " + target); return 4; }
             // Swapping between FLUSH and MATE on the same plane pair reverses the normal
             // direction, which turns the stump 180°.
-            bool wasFlush = (xz is FlushConstraint);
+            bool wasFlush = (current is FlushConstraint);
             Log("current " + target + " is " + (wasFlush ? "FLUSH" : "MATE") + " - swapping");
-            xz.Delete();
+            current.Delete();
             object c1 = Proxy(dish, p1);
             object c2 = Proxy(stump, p2);
             try
             {
-                AssemblyConstraint nn;
+                AssemblyConstraint added;
                 // The new constraint is created only after the old one is deleted. When the add
                 // fails, the stump is left without this constraint and code 5 is returned.
-                if (wasFlush) nn = (AssemblyConstraint)acd.Constraints.AddMateConstraint(c2, c1, 0.0,
+                if (wasFlush) added = (AssemblyConstraint)acd.Constraints.AddMateConstraint(c2, c1, 0.0,
                     InferredTypeEnum.kNoInference, InferredTypeEnum.kNoInference, Missing.Value, Missing.Value);
-                else nn = (AssemblyConstraint)acd.Constraints.AddFlushConstraint(c2, c1, 0.0, Missing.Value, Missing.Value);
-                nn.Name = target;
+                else added = (AssemblyConstraint)acd.Constraints.AddFlushConstraint(c2, c1, 0.0, Missing.Value, Missing.Value);
+                added.Name = target;
                 Log(target + " re-added as " + (wasFlush ? "MATE" : "FLUSH") + " - stump rotated 180 deg");
             }
             catch (Exception e)
@@ -1446,14 +1446,14 @@ static class AsmTool
             // read-only: minimum distance between the dish and a second occurrence, plus a
             // dump of the cylinder radii (mm) within [rMin, rMax] in both
             if (acd.Occurrences.Count < 2) { Log("need 2 occurrences"); return 4; }
-            string gap = (args.Length >= 3) ? args[2] : "";
+            string occKey = (args.Length >= 3) ? args[2] : "";
             // The default radius window is 150 to 400 mm. A value that fails to parse becomes 0.
             double rMin = 150, rMax = 400;
             if (args.Length >= 4) double.TryParse(args[3], out rMin);
             if (args.Length >= 5) double.TryParse(args[4], out rMax);
             ComponentOccurrence o1 = acd.Occurrences[1];
-            ComponentOccurrence o2 = FindOcc(acd, gap, 2);
-            if (o2 == null) { Log("no occurrence matching: " + gap); return 4; }
+            ComponentOccurrence o2 = FindOcc(acd, occKey, 2);
+            if (o2 == null) { Log("no occurrence matching: " + occKey); return 4; }
             object ctx = Type.Missing;
             // The API returns the distance in cm, and it is multiplied by 10 for the log.
             double d = inv.MeasureTools.GetMinimumDistance(o1, o2,
