@@ -121,24 +121,24 @@ class Program
             if (!mt.Success || !md.Success) continue;
             string t = mt.Groups[1].Value; int dn = int.Parse(md.Groups[1].Value);
             // Default radii by tag and DN; explicit swageCentre/swageRim win.
-            double so, si;
+            double centreR, rimR;
             // M and AO nozzles get equal radii and are built constant in the loop below.
-            if (Regex.IsMatch(t, @"^(M|AO)$", RegexOptions.IgnoreCase)) { so = 60.0; si = 60.0; }
-            else if (dn >= 450)         { so = 125.0; si = 50.0; }
-            else if (dn >= 200)         { so = 70.0;  si = 45.0; }
-            else                        { so = 60.0;  si = 40.0; }
+            if (Regex.IsMatch(t, @"^(M|AO)$", RegexOptions.IgnoreCase)) { centreR = 60.0; rimR = 60.0; }
+            else if (dn >= 450)         { centreR = 125.0; rimR = 50.0; }
+            else if (dn >= 200)         { centreR = 70.0;  rimR = 45.0; }
+            else                        { centreR = 60.0;  rimR = 40.0; }
             Match co = Regex.Match(obj, @"""swageCentre""\s*:\s*([0-9.]+)"), ro = Regex.Match(obj, @"""swageRim""\s*:\s*([0-9.]+)");
             // JSON numbers use a dot whatever the culture, and the pattern accepts only
             // unsigned digits and dots.
-            if (co.Success) so = double.Parse(co.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture); if (ro.Success) si = double.Parse(ro.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-            nozzles.Add(Tuple.Create(t, dn, so, si));
+            if (co.Success) centreR = double.Parse(co.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture); if (ro.Success) rimR = double.Parse(ro.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            nozzles.Add(Tuple.Create(t, dn, centreR, rimR));
         }
         Log("batch: " + nozzles.Count + " nozzles, dishThk=" + thk);
         int built = 0, failed = 0;
         foreach (var n in nozzles) {
-            var tag = n.Item1; double so = n.Item3, si = n.Item4;
-            bool mirror = Regex.IsMatch(tag, @"^(M|AO)$", RegexOptions.IgnoreCase);
-            Log("===== " + tag + (mirror ? " (constant) outer " + (so - thk) + " then inner " + so + " =====" : " outer " + (so-thk) + "/" + (si-thk) + " then inner " + so + "/" + si + " ====="));
+            var tag = n.Item1; double centreR = n.Item3, rimR = n.Item4;
+            bool constant = Regex.IsMatch(tag, @"^(M|AO)$", RegexOptions.IgnoreCase);
+            Log("===== " + tag + (constant ? " (constant) outer " + (centreR - thk) + " then inner " + centreR + " =====" : " outer " + (centreR-thk) + "/" + (rimR-thk) + " then inner " + centreR + "/" + rimR + " ====="));
             bool oDone = false, iDone = false;
             foreach (PartFeature f in doc.ComponentDefinition.Features)
                 if (f.Name == tag + "_R1") oDone = true;
@@ -147,21 +147,21 @@ class Program
             // built, and the one there counts as built.
             if (oDone && iDone) { Log("   " + tag + "_R1/_R2 already built - skipped"); built += 2; continue; }
             int oRc, iRc;
-            if (mirror) {
+            if (constant) {
                 // The outer radius is clamped to at least 1.0, so a dish thicker than the radius
                 // still yields a fillet.
-                oRc = oDone ? 0 : BuildConstant(inv, doc, tag, "outer", Math.Max(1.0, so - thk));
-                iRc = iDone ? 0 : BuildConstant(inv, doc, tag, "inner", so);
+                oRc = oDone ? 0 : BuildConstant(inv, doc, tag, "outer", Math.Max(1.0, centreR - thk));
+                iRc = iDone ? 0 : BuildConstant(inv, doc, tag, "inner", centreR);
                 // Code 5 means no junction edges were found for this surface.
                 if (iRc == 5)
                     Log("   M inner: NO BORE RING - the agitator bore is blind (M_CUT did not pierce the dish); rebuild with build_agitator_revolve.ps1 (600 mm cut)");
             } else {
-                oRc = oDone ? 0 : BuildOne(inv, doc, tag, "outer", so - thk, si - thk);
+                oRc = oDone ? 0 : BuildOne(inv, doc, tag, "outer", centreR - thk, rimR - thk);
                 // Codes 6 and 7 mean no centre crossing, or the API rejected the variable fillet.
                 // The fallback is a constant fillet at the rim radius.
-                if (oRc == 6 || oRc == 7) { Log("   outer variable refused -> trying CONSTANT " + (si - thk)); oRc = BuildConstant(inv, doc, tag, "outer", si - thk); }
-                iRc = iDone ? 0 : BuildOne(inv, doc, tag, "inner", so, si);
-                if (iRc == 6 || iRc == 7) { Log("   inner variable refused -> trying CONSTANT " + si); iRc = BuildConstant(inv, doc, tag, "inner", si); }
+                if (oRc == 6 || oRc == 7) { Log("   outer variable refused -> trying CONSTANT " + (rimR - thk)); oRc = BuildConstant(inv, doc, tag, "outer", rimR - thk); }
+                iRc = iDone ? 0 : BuildOne(inv, doc, tag, "inner", centreR, rimR);
+                if (iRc == 6 || iRc == 7) { Log("   inner variable refused -> trying CONSTANT " + rimR); iRc = BuildConstant(inv, doc, tag, "inner", rimR); }
             }
             if (oRc == 0) built++; else failed++;
             if (iRc == 0) built++; else failed++;
