@@ -203,9 +203,7 @@ internal static class Program
     /// </summary>
     static void Run(string exe, string args, Action<string> log, int timeoutMs)
     {
-        string fileName = exe;
-        string argv  = args;
-        ProcessStartInfo psi = new ProcessStartInfo(fileName, argv)
+        ProcessStartInfo psi = new ProcessStartInfo(exe, args)
         {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardOutput = true, RedirectStandardError = true
@@ -219,8 +217,8 @@ internal static class Program
             p.BeginErrorReadLine();
             // The process is killed on timeout so it does not outlive the installer. If it has
             // already exited, Kill throws, and that is ignored.
-            if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } throw new Exception(Path.GetFileName(fileName) + " timed out"); }
-            if (p.ExitCode != 0) throw new Exception(Path.GetFileName(fileName) + " exited " + p.ExitCode);
+            if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } throw new Exception(Path.GetFileName(exe) + " timed out"); }
+            if (p.ExitCode != 0) throw new Exception(Path.GetFileName(exe) + " exited " + p.ExitCode);
         }
     }
 
